@@ -1,0 +1,30 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Printing;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using TellaVia.App.Dialogs;
+using TellaVia.App.Services;
+using TellaVia.Core.Data.Context;
+using TellaVia.Core.Data.Entities;
+using TellaVia.Core.Data.Services;
+
+namespace TellaVia.App.Printing;
+
+public sealed record PrintTemplateChoice(int Type, string Label)
+{
+    /// <summary>
+    /// A record's default ToString lists every member, and WPF lists without a template display
+    /// ToString, so only Label is shown.
+    /// </summary>
+    public override string ToString() => Label;
+}
+
+public sealed record InvoicePrinterChoice(long Id, string Label, Printer Printer)
+{
+    /// <summary>
+    /// Same reason, which also keeps the Printer value out of the displayed text.
+    /// </summary>
+    public override string ToString() => Label;
+}
