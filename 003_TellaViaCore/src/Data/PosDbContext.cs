@@ -1,0 +1,32 @@
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
+using TellaVia.Core.Data.Entities;
+
+namespace TellaVia.Core.Data;
+
+/// <summary>The till's local database.</summary>
+public sealed class PosDbContext : DbContext
+{
+    public DbSet<Store> Stores => Set<Store>();
+    public DbSet<Branch> Branches => Set<Branch>();
+    public DbSet<PosUser> PosUsers => Set<PosUser>();
+    public DbSet<CashierBox> CashierBoxes => Set<CashierBox>();
+    public DbSet<PosExpense> PosExpenses => Set<PosExpense>();
+    public DbSet<Invoice> Invoices => Set<Invoice>();
+    public DbSet<InvoiceItem> InvoiceItems => Set<InvoiceItem>();
+    public DbSet<TemplateInvoice> TemplateInvoices => Set<TemplateInvoice>();
+    public DbSet<Product> Products => Set<Product>();
+    public DbSet<Printer> Printers => Set<Printer>();
+    public DbSet<PosTask> PosTasks => Set<PosTask>();
+    public DbSet<DeviceEgs> DeviceEgs => Set<DeviceEgs>();
+
+    /// <summary>
+    /// The schema ships as hand-written migrations without a model snapshot, so EF cannot
+    /// compare the model with them; the tests, which migrate and use a fresh database, keep the
+    /// two in step instead.
+    /// </summary>
+    protected override void OnConfiguring(DbContextOptionsBuilder options) => options
+        .UseSqlite(new SqliteConnectionStringBuilder { DataSource = PosDatabase.FilePath }.ToString())
+        .ConfigureWarnings(w => w.Ignore(RelationalEventId.PendingModelChangesWarning));
+}
