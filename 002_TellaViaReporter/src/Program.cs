@@ -68,7 +68,7 @@ internal static class Program
 
             try
             {
-                return await RunAsync().ConfigureAwait(false);
+                return RunAsync().GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

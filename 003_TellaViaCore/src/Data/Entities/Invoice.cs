@@ -15,4 +15,21 @@ public sealed class Invoice
     public int? OrderNumber { get; set; }
     /// <summary>"takeaway", "dine_in" or null.</summary>
     public string? OrderType { get; set; }
+    /// <summary>UTC.</summary>
+    public DateTime IssuedAt { get; set; }
+    /// <summary>The XML that a ZATCA binding signed; null for an invoice no binding signed.</summary>
+    public string? SignedXml { get; set; }
+    /// <summary>Base64 SHA-256 of the signed invoice, ZATCA's invoiceHash.</summary>
+    public string? InvoiceHash { get; set; }
+    /// <summary>The cbc:UUID of the signed XML.</summary>
+    public string? ZatcaUuid { get; set; }
+    /// <summary>The <see cref="DeviceEgs"/> that signed it.</summary>
+    public long? EgsId { get; set; }
+    /// <summary>"pending" until ZATCA takes it, then "reported" or "failed"; null while unsigned.</summary>
+    public string? ZatcaStatus { get; set; }
+    public int ZatcaAttempts { get; set; }
+    /// <summary>UTC; a deferred invoice is not sent again before it.</summary>
+    public DateTime? ZatcaNextAttemptAt { get; set; }
+    /// <summary>ZATCA's errors or warnings, or why the gateway could not be reached.</summary>
+    public string? ZatcaError { get; set; }
 }
