@@ -4,11 +4,7 @@ using System.Printing;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using TellaVia.App.Dialogs;
-using TellaVia.App.Services;
-using TellaVia.Core.Data.Context;
 using TellaVia.Core.Data.Entities;
-using TellaVia.Core.Data.Services;
 
 namespace TellaVia.App.Printing;
 

@@ -4,7 +4,6 @@ using System.Windows.Media;
 using TellaVia.App.Localization;
 using TellaVia.Core.Data.Entities;
 using TellaVia.Core.Printing;
-using TellaVia.Core.Services;
 
 namespace TellaVia.App.Views.Settings;
 

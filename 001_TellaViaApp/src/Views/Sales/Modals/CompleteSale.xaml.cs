@@ -2,9 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using TellaVia.App.Localization;
-using TellaVia.Core.Db;
-using TellaVia.Core.Models;
-using TellaVia.Core.Reporting;
 using TellaVia.Core.Sales;
 
 namespace TellaVia.App.Views.Sales.Modals;

@@ -1,0 +1,102 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using TellaVia.App.Controls;
+using TellaVia.App.Localization;
+using TellaVia.App.Theming;
+using TellaVia.App.Views.Settings;
+
+namespace TellaVia.App;
+
+/// <summary>
+/// The shell: the navigation rail, the page beside it, the modal layer and the toasts. A page is
+/// kept as the way to build it, so a language switch rebuilds it in the new language.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private Func<FrameworkElement> _page;
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        ModalService.Layer = Modals;
+        Notify.Area = Toasts;
+        ApplyUiScale();
+        _page = SettingsIndex;
+        L.Instance.LanguageChanged += (_, _) => Relabel();
+        Relabel();
+    }
+
+    /// <summary>Applies the interface size from the prefs to the whole window.</summary>
+    public void ApplyUiScale() =>
+        Root.LayoutTransform = new ScaleTransform(AppPrefs.Current.Scale, AppPrefs.Current.Scale);
+
+    private void Relabel()
+    {
+        FlowDirection = L.Instance.Flow;
+        Nav.Children.Clear();
+        NavItem("settings.index_title", () => Show(SettingsIndex));
+        Page.Content = _page();
+    }
+
+    private void NavItem(string key, Action open)
+    {
+        var item = new Button
+        {
+            Content = new TextBlock { Text = L.Instance[key], TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center },
+            Style = (Style)FindResource("Btn.Ghost"),
+            Margin = new Thickness(0, 0, 0, 6),
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+        };
+        item.Click += (_, _) => open();
+        Nav.Children.Add(item);
+    }
+
+    private void Show(Func<FrameworkElement> page)
+    {
+        ModalService.CloseTop();
+        _page = page;
+        Page.Content = page();
+    }
+
+    /// <summary>Where a breadcrumb level leads: 0 the home page, 1 the settings index.</summary>
+    private void Up(int level) => Show(SettingsIndex);
+
+    private FrameworkElement SettingsIndex()
+    {
+        var crumb = new Breadcrumb { Margin = new Thickness(0, 0, 0, 16) };
+        crumb.Set(L.Instance["nav.dashboard"], L.Instance["settings.index_title"]);
+        crumb.Navigated += (_, level) => Up(level);
+        var sections = new WrapPanel();
+        Section(sections, "settings.appearance_title", () =>
+        {
+            var view = new AppearanceView();
+            view.NavigateUp += (_, level) => Up(level);
+            return view;
+        });
+        Section(sections, "settings.cashier_type_title", () =>
+        {
+            var view = new CashierTypeView();
+            view.NavigateUp += (_, level) => Up(level);
+            return view;
+        });
+        var page = new StackPanel { Margin = new Thickness(24) };
+        page.Children.Add(crumb);
+        page.Children.Add(sections);
+        return page;
+    }
+
+    private void Section(Panel sections, string titleKey, Func<FrameworkElement> open)
+    {
+        var card = new Button
+        {
+            Content = L.Instance[titleKey],
+            Style = (Style)FindResource("Btn.Outline"),
+            Width = 220,
+            Height = 72,
+            Margin = new Thickness(0, 0, 12, 12),
+        };
+        card.Click += (_, _) => Show(open);
+        sections.Children.Add(card);
+    }
+}
