@@ -4,7 +4,12 @@ using System.Windows.Media;
 using TellaVia.App.Controls;
 using TellaVia.App.Localization;
 using TellaVia.App.Theming;
+using TellaVia.App.Views.Dashboard;
 using TellaVia.App.Views.Settings;
+using TellaVia.App.Views.SignIn;
+using TellaVia.Core.Api;
+using TellaVia.Core.Auth;
+using TellaVia.Core.Sync;
 
 namespace TellaVia.App;
 
@@ -22,7 +27,7 @@ public partial class MainWindow : Window
         ModalService.Layer = Modals;
         Notify.Area = Toasts;
         ApplyUiScale();
-        _page = SettingsIndex;
+        _page = Session.Current() is null ? SignIn : Dashboard;
         L.Instance.LanguageChanged += (_, _) => Relabel();
         Relabel();
     }
@@ -34,7 +39,9 @@ public partial class MainWindow : Window
     private void Relabel()
     {
         FlowDirection = L.Instance.Flow;
+        Nav.Visibility = Session.Current() is null ? Visibility.Collapsed : Visibility.Visible;
         Nav.Children.Clear();
+        NavItem("nav.dashboard", () => Show(Dashboard));
         NavItem("settings.index_title", () => Show(SettingsIndex));
         Page.Content = _page();
     }
@@ -56,11 +63,64 @@ public partial class MainWindow : Window
     {
         ModalService.CloseTop();
         _page = page;
+        // The rail shows once somebody is signed in.
+        Nav.Visibility = Session.Current() is null ? Visibility.Collapsed : Visibility.Visible;
         Page.Content = page();
     }
 
-    /// <summary>Where a breadcrumb level leads: 0 the home page, 1 the settings index.</summary>
-    private void Up(int level) => Show(SettingsIndex);
+    /// <summary>Where a breadcrumb level leads: 0 the dashboard, 1 the settings index.</summary>
+    private void Up(int level) => Show(level == 0 ? Dashboard : SettingsIndex);
+
+    private FrameworkElement SignIn()
+    {
+        var view = new SignInView();
+        view.SignedIn += (_, throughPlatform) =>
+        {
+            Show(Dashboard);
+            if (throughPlatform) _ = SyncAsync();
+        };
+        return view;
+    }
+
+    /// <summary>A sign-in through the platform brings the branch's data right away.</summary>
+    private static async Task SyncAsync()
+    {
+        if (Session.Current()?.ApiToken is not { Length: > 0 } token) return;
+        var (storeId, branchId) = DeviceScope.Resolve();
+        using var api = new AlvirelApi { Token = token };
+        foreach (var group in new[] { 1, 2, 3 })
+        {
+            var result = await new SyncService(api).SyncGroupAsync(group, storeId, branchId);
+            if (result.Ok) continue;
+            Notify.Warn(result.Message ?? "");
+            return;
+        }
+    }
+
+    private FrameworkElement Dashboard()
+    {
+        var view = new DashboardView();
+        view.QuickLoginRequested += (_, _) => SetUpPin(view);
+        return view;
+    }
+
+    /// <summary>The quick-login PIN set-up the dashboard's banner asks for.</summary>
+    private static void SetUpPin(DashboardView dashboard)
+    {
+        var setup = new PinSetup();
+        var save = new Button { Content = L.Instance["pin.save"], Style = (Style)Application.Current.FindResource("Btn.Primary") };
+        var shell = ModalService.Open(new ModalShell
+        {
+            Content = setup, TitleKey = "pin.title", Size = ModalSize.Sm, Footer = save, InitialFocus = setup.FirstField,
+        });
+        save.Click += (_, _) =>
+        {
+            if (!setup.Save()) return;
+            shell.Close();
+            dashboard.Reload();
+            Notify.Success(L.Instance["pin.saved"]);
+        };
+    }
 
     private FrameworkElement SettingsIndex()
     {
@@ -77,6 +137,12 @@ public partial class MainWindow : Window
         Section(sections, "settings.cashier_type_title", () =>
         {
             var view = new CashierTypeView();
+            view.NavigateUp += (_, level) => Up(level);
+            return view;
+        });
+        Section(sections, "settings.sync_title", () =>
+        {
+            var view = new SyncView();
             view.NavigateUp += (_, level) => Up(level);
             return view;
         });

@@ -20,6 +20,20 @@ public sealed class PosDbContext : DbContext
     public DbSet<Printer> Printers => Set<Printer>();
     public DbSet<PosTask> PosTasks => Set<PosTask>();
     public DbSet<DeviceEgs> DeviceEgs => Set<DeviceEgs>();
+    public DbSet<Category> Categories => Set<Category>();
+    public DbSet<ProductUnit> ProductUnits => Set<ProductUnit>();
+    public DbSet<Customer> Customers => Set<Customer>();
+    public DbSet<DeviceSetting> DeviceSettings => Set<DeviceSetting>();
+
+    /// <summary>A value this device keeps about itself, or null when it has none.</summary>
+    public string? Setting(string key) => DeviceSettings.AsNoTracking().FirstOrDefault(s => s.Key == key)?.Value;
+
+    /// <summary>Sets a device value; saved with the next SaveChanges.</summary>
+    public void SetSetting(string key, string value)
+    {
+        if (DeviceSettings.Find(key) is { } setting) setting.Value = value;
+        else DeviceSettings.Add(new DeviceSetting { Key = key, Value = value });
+    }
 
     /// <summary>
     /// The schema ships as hand-written migrations without a model snapshot, so EF cannot

@@ -1,0 +1,17 @@
+using System.Text.Json;
+using TellaVia.Core.Data.Entities;
+
+namespace TellaVia.Core.Api;
+
+/// <summary>A signed-in user, the API token issued to this device and the branch the device serves.</summary>
+public sealed record SignIn(string Token, PosUser User, long BranchId);
+
+/// <summary>Sync group 1: the store, its branches and users, template settings, printers and kitchen settings.</summary>
+public sealed record StoreGroup(Store Store, List<Branch> Branches, List<PosUser> Users,
+    List<TemplateInvoice> Templates, List<Printer> Printers, JsonElement Kitchen);
+
+/// <summary>Sync group 2: the catalogue.</summary>
+public sealed record CatalogueGroup(List<Category> Categories, List<Product> Products, List<ProductUnit> Units);
+
+/// <summary>Sync group 3: the store's customers.</summary>
+public sealed record CustomerGroup(List<Customer> Customers);
