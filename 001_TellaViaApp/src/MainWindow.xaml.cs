@@ -4,6 +4,7 @@ using System.Windows.Media;
 using TellaVia.App.Controls;
 using TellaVia.App.Localization;
 using TellaVia.App.Theming;
+using TellaVia.App.Views.Cashier;
 using TellaVia.App.Views.Dashboard;
 using TellaVia.App.Views.Settings;
 using TellaVia.App.Views.SignIn;
@@ -42,6 +43,7 @@ public partial class MainWindow : Window
         Nav.Visibility = Session.Current() is null ? Visibility.Collapsed : Visibility.Visible;
         Nav.Children.Clear();
         NavItem("nav.dashboard", () => Show(Dashboard));
+        NavItem("cashier.title", () => Show(() => new CashierDrawerView()));
         NavItem("settings.index_title", () => Show(SettingsIndex));
         Page.Content = _page();
     }

@@ -86,7 +86,7 @@ public static class Platform
                     return Error(409, "A customer with this phone already exists.");
                 var customer = new JsonObject
                 {
-                    ["id"] = customers.Max(c => (long)c!["id"]!) + 1,
+                    ["id"] = NextId(customers),
                     ["storeId"] = (long)user["storeId"]!,
                     ["name"] = name,
                     ["phone"] = phone,
@@ -97,8 +97,60 @@ public static class Platform
                 return Results.Json(customer.DeepClone(), statusCode: 201);
             }
         });
+        app.MapPost("/shifts/open", (JsonObject body, HttpRequest request) =>
+        {
+            if (Caller(request) is not { } user) return Error(401, "Sign in again.");
+            lock (gate)
+            {
+                // A user has one open shift on the platform: a second opening names the first.
+                var open = Rows(data, "shifts").FirstOrDefault(s =>
+                    (long)s["userId"]! == (long)user["id"]! && (string?)s["status"] == "open");
+                if (open is not null) return Results.Json(new JsonObject { ["id"] = (long)open["id"]!, ["adopted"] = true });
+                var shifts = data["shifts"]!.AsArray();
+                var shift = new JsonObject
+                {
+                    ["id"] = NextId(shifts),
+                    ["userId"] = (long)user["id"]!,
+                    ["branchId"] = body["branchId"]?.DeepClone(),
+                    ["status"] = "open",
+                    ["openedAt"] = DateTime.UtcNow.ToString("O"),
+                    ["startAmount"] = body["startAmount"]?.DeepClone(),
+                };
+                shifts.Add(shift);
+                return Results.Json(new JsonObject { ["id"] = (long)shift["id"]!, ["adopted"] = false }, statusCode: 201);
+            }
+        });
+
+        app.MapPost("/shifts/close", (JsonObject body, HttpRequest request) =>
+        {
+            if (Caller(request) is not { } user) return Error(401, "Sign in again.");
+            lock (gate)
+            {
+                var shifts = data["shifts"]!.AsArray();
+                JsonObject? shift;
+                if (body["id"] is JsonValue id)
+                {
+                    // A shift opened online is closed where it stands.
+                    shift = Rows(data, "shifts").FirstOrDefault(s =>
+                        (long)s["id"]! == (long)id && (long)s["userId"]! == (long)user["id"]!);
+                    if (shift is null) return Error(404, "No such shift.");
+                    if ((string?)shift["status"] == "closed") return Error(409, "This shift is already closed.");
+                }
+                else
+                {
+                    // A shift opened offline is recorded when it arrives closed.
+                    shift = new JsonObject { ["id"] = NextId(shifts), ["userId"] = (long)user["id"]! };
+                    shifts.Add(shift);
+                }
+                foreach (var (key, value) in body.Where(p => p.Key != "id").ToList()) shift[key] = value?.DeepClone();
+                shift["status"] = "closed";
+                return Results.Json(new JsonObject { ["id"] = (long)shift["id"]!, ["adopted"] = false });
+            }
+        });
         return app;
     }
+
+    internal static long NextId(JsonArray rows) => rows.Count == 0 ? 1 : rows.Max(r => (long)r!["id"]!) + 1;
 
     internal static IEnumerable<JsonObject> Rows(JsonObject data, string table) =>
         data[table]!.AsArray().Select(row => row!.AsObject());

@@ -33,6 +33,14 @@ public sealed class AlvirelApi : IDisposable
     public Task<ApiResult<Data.Entities.Customer>> CreateCustomerAsync(string name, string phone) =>
         SendAsync<Data.Entities.Customer>(HttpMethod.Post, "customers", new { name, phone });
 
+    /// <summary>Opens a shift for the token's user, or names the one the platform already holds open for them.</summary>
+    public Task<ApiResult<PlatformShift>> OpenShiftAsync(long branchId, decimal startAmount) =>
+        SendAsync<PlatformShift>(HttpMethod.Post, "shifts/open", new { branchId, startAmount });
+
+    /// <summary>Hands the platform a closed shift: it closes the one it holds open, or records it anew.</summary>
+    public Task<ApiResult<PlatformShift>> UploadShiftAsync(object closedShift) =>
+        SendAsync<PlatformShift>(HttpMethod.Post, "shifts/close", closedShift);
+
     /// <summary>
     /// A file from the platform (a picture); null when it answers without one. Fails only with
     /// <see cref="TaskCanceledException"/> (the timeout) or <see cref="HttpRequestException"/>.

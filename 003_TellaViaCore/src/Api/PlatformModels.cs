@@ -15,3 +15,6 @@ public sealed record CatalogueGroup(List<Category> Categories, List<Product> Pro
 
 /// <summary>Sync group 3: the store's customers.</summary>
 public sealed record CustomerGroup(List<Customer> Customers);
+
+/// <summary>A shift as the platform numbers it; Adopted when it was already open there.</summary>
+public sealed record PlatformShift(long Id, bool Adopted);

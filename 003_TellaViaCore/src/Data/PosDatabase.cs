@@ -29,6 +29,13 @@ public static class PosDatabase
     }
 
     /// <summary>
+    /// A LIKE pattern (escape character "\\") for text that holds the words, matching Latin letters in
+    /// any case, as searches need.
+    /// </summary>
+    internal static string ContainsPattern(string text) =>
+        "%" + text.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+
+    /// <summary>
     /// Migrations applied to the database that this build does not know: a newer build has
     /// migrated it.
     /// </summary>

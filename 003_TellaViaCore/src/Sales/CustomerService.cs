@@ -24,7 +24,7 @@ public static class CustomerService
     /// <summary>Up to 20 customers whose name or phone holds the query (Latin letters in any case), by name.</summary>
     public static IReadOnlyList<CustomerHit> Search(string query, long storeId)
     {
-        var pattern = "%" + query.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
+        var pattern = PosDatabase.ContainsPattern(query);
         using var db = PosDatabase.Open();
         return db.Customers.AsNoTracking()
             .Where(c => c.StoreId == storeId

@@ -8,6 +8,19 @@ public sealed class Invoice
     [Key] public string LocalUuid { get; set; } = "";
     public long StoreId { get; set; }
     public long BranchId { get; set; }
+    /// <summary>The number printed on it.</summary>
+    public string Number { get; set; } = "";
+    /// <summary>1 a sale, 2 a quote, 16 a draft.</summary>
+    public int Kind { get; set; } = 1;
+    /// <summary>The shift (<see cref="CashierBox.LocalId"/>) it was issued in.</summary>
+    public long? BoxLocalId { get; set; }
+    /// <summary>What the customer pays, VAT included.</summary>
+    public decimal Total { get; set; }
+    public decimal Tax { get; set; }
+    /// <summary>The total's split by tender; cash is net of change.</summary>
+    public decimal Cash { get; set; }
+    public decimal Network { get; set; }
+    public decimal Bank { get; set; }
     /// <summary>The platform's id once uploaded.</summary>
     public string? ServerUuid { get; set; }
     /// <summary>"synced", "syncing", "failed", anything else is queued.</summary>
