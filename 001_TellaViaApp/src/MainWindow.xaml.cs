@@ -6,6 +6,7 @@ using TellaVia.App.Localization;
 using TellaVia.App.Theming;
 using TellaVia.App.Views.Cashier;
 using TellaVia.App.Views.Dashboard;
+using TellaVia.App.Views.Sales.Modals;
 using TellaVia.App.Views.Settings;
 using TellaVia.App.Views.SignIn;
 using TellaVia.Core.Api;
@@ -44,6 +45,8 @@ public partial class MainWindow : Window
         Nav.Children.Clear();
         NavItem("nav.dashboard", () => Show(Dashboard));
         NavItem("cashier.title", () => Show(() => new CashierDrawerView()));
+        // Until the sale screen hosts them.
+        NavItem("sales.options_title", SalesOptions.Show);
         NavItem("settings.index_title", () => Show(SettingsIndex));
         Page.Content = _page();
     }
@@ -139,6 +142,12 @@ public partial class MainWindow : Window
         Section(sections, "settings.cashier_type_title", () =>
         {
             var view = new CashierTypeView();
+            view.NavigateUp += (_, level) => Up(level);
+            return view;
+        });
+        Section(sections, "settings.kitchen_title", () =>
+        {
+            var view = new KitchenSectionsView();
             view.NavigateUp += (_, level) => Up(level);
             return view;
         });

@@ -359,7 +359,7 @@ public static class InvoiceDocuments
             lang = language,
             dir = language == "en" ? "ltr" : "rtl",
             paper = InvoiceTemplates.Get(type).Paper,
-            width,
+            width_mm = width,
             kind = invoice.Kind == 2 ? "quote"
                 : invoice.Kind == 16 ? "draft" : "sale",
             doc_no = invoice.Number,

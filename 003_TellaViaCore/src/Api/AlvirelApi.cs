@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -33,6 +34,10 @@ public sealed class AlvirelApi : IDisposable
     public Task<ApiResult<Data.Entities.Customer>> CreateCustomerAsync(string name, string phone) =>
         SendAsync<Data.Entities.Customer>(HttpMethod.Post, "customers", new { name, phone });
 
+    /// <summary>The platform's print document (schema version 1) of an invoice it holds, in a template, language and width.</summary>
+    public Task<ApiResult<Printing.InvoicePrintEnvelope>> PrintDocumentAsync(string invoiceKey, int type, string language, int width) =>
+        SendAsync<Printing.InvoicePrintEnvelope>(HttpMethod.Get, Printout(invoiceKey, "print", type, language, width));
+
     /// <summary>Opens a shift for the token's user, or names the one the platform already holds open for them.</summary>
     public Task<ApiResult<PlatformShift>> OpenShiftAsync(long branchId, decimal startAmount) =>
         SendAsync<PlatformShift>(HttpMethod.Post, "shifts/open", new { branchId, startAmount });
@@ -54,6 +59,10 @@ public sealed class AlvirelApi : IDisposable
             ? await response.Content.ReadAsByteArrayAsync(cancel.Token).ConfigureAwait(false)
             : null;
     }
+
+    private static string Printout(string invoiceKey, string what, int type, string language, int width) =>
+        string.Create(CultureInfo.InvariantCulture,
+            $"invoices/{Uri.EscapeDataString(invoiceKey)}/{what}?type={type}&lang={Uri.EscapeDataString(language)}&width={width}");
 
     private async Task<ApiResult<T>> SendAsync<T>(HttpMethod method, string path, object? body = null)
     {

@@ -66,7 +66,7 @@ public sealed class SyncService(AlvirelApi api)
             local.StoreId = user.StoreId;
             local.Name = user.Name;
         }
-        db.SetSetting("kitchen", data.Kitchen.GetRawText());
+        db.SetSetting(Printing.KitchenSettings.PlatformKey, data.Kitchen.GetRawText());
         db.SaveChanges();
         transaction.Commit();
         return null;

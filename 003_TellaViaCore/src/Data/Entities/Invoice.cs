@@ -21,6 +21,17 @@ public sealed class Invoice
     public decimal Cash { get; set; }
     public decimal Network { get; set; }
     public decimal Bank { get; set; }
+    /// <summary>See <see cref="Sales.PaymentMethod"/>.</summary>
+    public int PaymentMethod { get; set; } = 2;
+    /// <summary>Taken off the lines' sum, VAT included.</summary>
+    public decimal Discount { get; set; }
+    public string? CustomerName { get; set; }
+    public string? CustomerPhone { get; set; }
+    public string? CashierName { get; set; }
+    /// <summary>The base64 TLV that ZATCA's QR on a simplified invoice carries.</summary>
+    public string? QrPayload { get; set; }
+    /// <summary>Why the last upload failed.</summary>
+    public string? SyncError { get; set; }
     /// <summary>The platform's id once uploaded.</summary>
     public string? ServerUuid { get; set; }
     /// <summary>"synced", "syncing", "failed", anything else is queued.</summary>

@@ -12,4 +12,6 @@ public sealed class Printer
     /// <summary>"system" for a spooler queue.</summary>
     public string Transport { get; set; } = "";
     public bool IsActive { get; set; }
+    /// <summary>What it prints for on this till, comma separated: "receipt", "barcode", ….</summary>
+    public string? Roles { get; set; }
 }

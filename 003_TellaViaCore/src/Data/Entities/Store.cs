@@ -8,6 +8,8 @@ public sealed class Store
     [Key] public long StoreId { get; set; }
     public string? Name { get; set; }
     public string? CurrencyCode { get; set; }
+    /// <summary>The seller's VAT registration number, printed on invoices and in their QR.</summary>
+    public string? VatNumber { get; set; }
     /// <summary>"small", "medium" or "large"; null prints as medium.</summary>
     public string? LogoSize { get; set; }
     public string? SignatureSize { get; set; }
