@@ -3,8 +3,11 @@ using System.Windows;
 using System.Windows.Threading;
 using Microsoft.EntityFrameworkCore;
 using TellaVia.App.Localization;
+using TellaVia.App.Printing;
 using TellaVia.App.Theming;
 using TellaVia.Core.Data;
+using TellaVia.Core.Updates;
+using Velopack;
 
 namespace TellaVia.App;
 
@@ -16,8 +19,16 @@ public partial class App : Application
     /// <summary>Started with --preview-dashboard: the dashboard launches nothing and saves no dismissal.</summary>
     public static bool PreviewDashboard { get; private set; }
 
+    /// <summary>How often the till asks the feed for a newer version while it runs.</summary>
+    private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(4);
+
+    /// <summary>The update service; null for a copy that was not installed, which is not updated.</summary>
+    public static UpdateService? Updates { get; private set; }
+
     protected override void OnStartup(StartupEventArgs e)
     {
+        // Velopack's install, update and uninstall hooks run (and may exit) before anything else.
+        VelopackApp.Build().Run();
         base.OnStartup(e);
         DispatcherUnhandledException += OnUnhandled;
         AppDomain.CurrentDomain.UnhandledException += (_, args) =>
@@ -32,7 +43,30 @@ public partial class App : Application
         ThemeManager.Apply(AppPrefs.Current.Theme);
         FontManager.Restore();
         using (var db = PosDatabase.Open()) db.Database.Migrate();
+        StartUpdates();
         new MainWindow().Show();
+    }
+
+    private static void StartUpdates()
+    {
+        var feed = UpdateFeed.ForThisDevice(out var location);
+        var engine = VelopackUpdateEngine.ForThisDevice(out var installed, out _);
+        if (!installed) return;
+        var updates = Updates = new UpdateService(engine, feed, location);
+        _ = updates.CheckOnceAsync();
+        var timer = new DispatcherTimer { Interval = UpdateCheckInterval };
+        timer.Tick += (_, _) => _ = updates.CheckOnceAsync();
+        timer.Start();
+    }
+
+    /// <summary>Null when the till may restart for an update now; else the phrase key of why it must wait.</summary>
+    public static string? UpdateRestartBlocker() => InvoicePrintQueue.IsPrinting ? "update.blocked_printing" : null;
+
+    /// <summary>Applies the staged update and restarts the till on the new version.</summary>
+    public static void RestartForUpdate()
+    {
+        Diagnostics("update: restarting to apply " + Updates?.State.TargetVersion);
+        Updates?.ApplyAndRestart();
     }
 
     /// <summary>Records a failure that was handled, with its area, in logs/app.log.</summary>

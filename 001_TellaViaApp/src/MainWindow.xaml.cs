@@ -157,6 +157,12 @@ public partial class MainWindow : Window
             view.NavigateUp += (_, level) => Up(level);
             return view;
         });
+        Section(sections, "settings.about_title", () =>
+        {
+            var view = new AboutView();
+            view.NavigateUp += (_, level) => Up(level);
+            return view;
+        });
         var page = new StackPanel { Margin = new Thickness(24) };
         page.Children.Add(crumb);
         page.Children.Add(sections);
