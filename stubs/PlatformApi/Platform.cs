@@ -147,6 +147,7 @@ public static class Platform
                 return Results.Json(new JsonObject { ["id"] = (long)shift["id"]!, ["adopted"] = false });
             }
         });
+        Invoices.Map(app, data, gate, Caller);
         return app;
     }
 

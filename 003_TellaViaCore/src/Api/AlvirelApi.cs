@@ -38,6 +38,32 @@ public sealed class AlvirelApi : IDisposable
     public Task<ApiResult<Printing.InvoicePrintEnvelope>> PrintDocumentAsync(string invoiceKey, int type, string language, int width) =>
         SendAsync<Printing.InvoicePrintEnvelope>(HttpMethod.Get, Printout(invoiceKey, "print", type, language, width));
 
+    /// <summary>The platform's PDF of an invoice it holds.</summary>
+    public async Task<ApiResult<byte[]>> PrintPdfAsync(string invoiceKey, int type, string language, int width)
+    {
+        using var request = Request(HttpMethod.Get, Printout(invoiceKey, "pdf", type, language, width));
+        try
+        {
+            using var response = await _http.SendAsync(request).ConfigureAwait(false);
+            return response.IsSuccessStatusCode
+                ? new ApiResult<byte[]> { Ok = true, HttpStatus = (int)response.StatusCode,
+                    Data = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false) }
+                : new ApiResult<byte[]> { HttpStatus = (int)response.StatusCode, BestError = await ErrorOf(response).ConfigureAwait(false) };
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return new ApiResult<byte[]> { BestError = ex.Message };
+        }
+    }
+
+    /// <summary>Asks the platform to e-mail an invoice it holds.</summary>
+    public Task<ApiResult<JsonElement>> PrintEmailAsync(string invoiceKey, int type, string language, int width, string email) =>
+        SendAsync<JsonElement>(HttpMethod.Post, Printout(invoiceKey, "email", type, language, width), new { email });
+
+    /// <summary>Uploads an invoice issued on this device; the platform answers with its key and number.</summary>
+    public Task<ApiResult<PlatformInvoice>> UploadInvoiceAsync(object invoice) =>
+        SendAsync<PlatformInvoice>(HttpMethod.Post, "invoices", invoice);
+
     /// <summary>Opens a shift for the token's user, or names the one the platform already holds open for them.</summary>
     public Task<ApiResult<PlatformShift>> OpenShiftAsync(long branchId, decimal startAmount) =>
         SendAsync<PlatformShift>(HttpMethod.Post, "shifts/open", new { branchId, startAmount });

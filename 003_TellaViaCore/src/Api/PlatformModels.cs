@@ -18,3 +18,6 @@ public sealed record CustomerGroup(List<Customer> Customers);
 
 /// <summary>A shift as the platform numbers it; Adopted when it was already open there.</summary>
 public sealed record PlatformShift(long Id, bool Adopted);
+
+/// <summary>An uploaded invoice as the platform knows it: its key and the number it gave.</summary>
+public sealed record PlatformInvoice(string Key, string Number);

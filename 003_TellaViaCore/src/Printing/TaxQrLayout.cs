@@ -12,18 +12,8 @@ public static class TaxQrLayout
     public static int Phase(string? payload)
     {
         if (string.IsNullOrWhiteSpace(payload)) return 0;
-        try
-        {
-            var bytes = Convert.FromBase64String(payload);
-            var highest = 0;
-            for (var i = 0; i + 1 < bytes.Length; i += 2 + bytes[i + 1])
-                highest = Math.Max(highest, bytes[i]);
-            return highest >= 6 ? 2 : 1;
-        }
-        catch (FormatException)
-        {
-            return 1;
-        }
+        var tags = Zatca.TaxQr.Decode(payload).Keys;
+        return tags.Any(tag => tag >= 6) ? 2 : 1;
     }
 
     /// <summary>The QR's side in millimetres for a phase on a receipt of the width, or on A4.</summary>

@@ -17,6 +17,9 @@ public sealed class ShiftService(AlvirelApi api)
     /// <summary>A shift was opened, changed or closed; may be raised off the UI thread.</summary>
     public static event EventHandler? Changed;
 
+    /// <summary>For a change to a shift made elsewhere, such as a sale issued in it.</summary>
+    internal static void RaiseChanged() => Changed?.Invoke(null, EventArgs.Empty);
+
     /// <summary>A shift's figures as they stand.</summary>
     public sealed class LiveTotals
     {

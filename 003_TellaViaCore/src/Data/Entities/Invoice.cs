@@ -25,6 +25,8 @@ public sealed class Invoice
     public int PaymentMethod { get; set; } = 2;
     /// <summary>Taken off the lines' sum, VAT included.</summary>
     public decimal Discount { get; set; }
+    /// <summary>The platform customer it was sold to.</summary>
+    public long? CustomerId { get; set; }
     public string? CustomerName { get; set; }
     public string? CustomerPhone { get; set; }
     public string? CashierName { get; set; }

@@ -10,6 +10,8 @@ public sealed class Store
     public string? CurrencyCode { get; set; }
     /// <summary>The seller's VAT registration number, printed on invoices and in their QR.</summary>
     public string? VatNumber { get; set; }
+    /// <summary>The VAT rate in percent; prices include it.</summary>
+    public decimal VatRate { get; set; } = 15;
     /// <summary>"small", "medium" or "large"; null prints as medium.</summary>
     public string? LogoSize { get; set; }
     public string? SignatureSize { get; set; }

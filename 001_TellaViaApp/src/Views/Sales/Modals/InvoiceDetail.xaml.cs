@@ -94,7 +94,7 @@ public partial class InvoiceDetail : UserControl
         // rather than opening an empty preview.
         var doc = IssuedDocument.FromLocal(_localUuid);
         if (doc is not null)
-            await IssueSuccess.ShowAsync(doc, issued: false);
+            await IssueSuccess.ShowAsync(doc, automatic: false);
     }
 
     /// <summary>
@@ -208,7 +208,7 @@ public partial class InvoiceDetail : UserControl
         Items.ItemsSource = d.Items.Select(i => new DetailItemVm
         {
             Name = i.Name,
-            Photo = Photos.Load(d.StoreId, i.Image, size: 72),
+            Photo = Photos.Load(d.StoreId, i.Image, width: 72),
             // Price list image missing → avatar with the dish's first character.
             Initial = i.Name.Trim().Length > 0 ? i.Name.Trim()[..1] : "؟",
             Qty = Qty(i.Quantity),
