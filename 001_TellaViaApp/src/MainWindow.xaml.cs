@@ -6,12 +6,11 @@ using TellaVia.App.Localization;
 using TellaVia.App.Theming;
 using TellaVia.App.Views.Cashier;
 using TellaVia.App.Views.Dashboard;
-using TellaVia.App.Views.Sales.Modals;
+using TellaVia.App.Views.Sales;
 using TellaVia.App.Views.Settings;
 using TellaVia.App.Views.SignIn;
 using TellaVia.Core.Api;
 using TellaVia.Core.Auth;
-using TellaVia.Core.Sales;
 using TellaVia.Core.Sync;
 
 namespace TellaVia.App;
@@ -45,10 +44,8 @@ public partial class MainWindow : Window
         Nav.Visibility = Session.Current() is null ? Visibility.Collapsed : Visibility.Visible;
         Nav.Children.Clear();
         NavItem("nav.dashboard", () => Show(Dashboard));
+        NavItem("nav.sale", () => Show(() => new SaleScreen()));
         NavItem("cashier.title", () => Show(() => new CashierDrawerView()));
-        // Until the sale screen hosts them.
-        NavItem("sales.invoices", OpenRecentInvoices);
-        NavItem("sales.options_title", SalesOptions.Show);
         NavItem("settings.index_title", () => Show(SettingsIndex));
         Page.Content = _page();
     }
@@ -64,18 +61,6 @@ public partial class MainWindow : Window
         };
         item.Click += (_, _) => open();
         Nav.Children.Add(item);
-    }
-
-    /// <summary>The recent invoices; a row opens the invoice's detail above them.</summary>
-    private static void OpenRecentInvoices()
-    {
-        var currency = DeviceScope.ActiveStore()?.CurrencyCode ?? "";
-        var recent = new RecentInvoices(currency);
-        recent.OpenRequested += (_, uuid) =>
-        {
-            if (InvoiceService.DetailOf(uuid) is { } detail) InvoiceDetail.Open(detail, currency);
-        };
-        ModalService.Open(recent, "sales.invoices", ModalSize.Lg);
     }
 
     private void Show(Func<FrameworkElement> page)

@@ -36,6 +36,7 @@ internal static class Invoices
                     invoice["number"] = "INV-" + id.ToString("000000", CultureInfo.InvariantCulture);
                     invoice["storeId"] = (long)user["storeId"]!;
                     invoices.Add(invoice);
+                    Promotions.Settle(data, invoice);
                 }
                 return Results.Json(new JsonObject { ["key"] = (string?)invoice["key"], ["number"] = (string?)invoice["number"] },
                     statusCode: 201);

@@ -148,6 +148,7 @@ public static class Platform
             }
         });
         Invoices.Map(app, data, gate, Caller);
+        Promotions.Map(app, data, gate, Caller);
         return app;
     }
 

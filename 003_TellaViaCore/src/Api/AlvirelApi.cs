@@ -64,6 +64,14 @@ public sealed class AlvirelApi : IDisposable
     public Task<ApiResult<PlatformInvoice>> UploadInvoiceAsync(object invoice) =>
         SendAsync<PlatformInvoice>(HttpMethod.Post, "invoices", invoice);
 
+    /// <summary>Checks a coupon against a sale amount.</summary>
+    public Task<ApiResult<PlatformCoupon>> CheckCouponAsync(string code, decimal amount) =>
+        SendAsync<PlatformCoupon>(HttpMethod.Post, "coupons/check", new { code, amount });
+
+    /// <summary>A customer's loyalty points and the redemption rule.</summary>
+    public Task<ApiResult<PlatformLoyalty>> LoyaltyAsync(long customerId) =>
+        SendAsync<PlatformLoyalty>(HttpMethod.Get, string.Create(CultureInfo.InvariantCulture, $"customers/{customerId}/loyalty"));
+
     /// <summary>Opens a shift for the token's user, or names the one the platform already holds open for them.</summary>
     public Task<ApiResult<PlatformShift>> OpenShiftAsync(long branchId, decimal startAmount) =>
         SendAsync<PlatformShift>(HttpMethod.Post, "shifts/open", new { branchId, startAmount });

@@ -21,3 +21,11 @@ public sealed record PlatformShift(long Id, bool Adopted);
 
 /// <summary>An uploaded invoice as the platform knows it: its key and the number it gave.</summary>
 public sealed record PlatformInvoice(string Key, string Number);
+
+/// <summary>A coupon the platform accepted for a sale amount, and what it takes off.</summary>
+public sealed record PlatformCoupon(string Code, decimal Amount);
+
+/// <summary>A customer's points and the store's rule for redeeming them.</summary>
+/// <param name="PointValue">What one point takes off.</param>
+/// <param name="MaxShare">The share of a sale points may pay, 0 to 1.</param>
+public sealed record PlatformLoyalty(int Points, int MinRedeem, decimal PointValue, decimal MaxShare);

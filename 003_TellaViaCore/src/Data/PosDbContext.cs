@@ -24,6 +24,7 @@ public sealed class PosDbContext : DbContext
     public DbSet<ProductUnit> ProductUnits => Set<ProductUnit>();
     public DbSet<Customer> Customers => Set<Customer>();
     public DbSet<DeviceSetting> DeviceSettings => Set<DeviceSetting>();
+    public DbSet<HeldCart> HeldCarts => Set<HeldCart>();
 
     /// <summary>A value this device keeps about itself, or null when it has none.</summary>
     public string? Setting(string key) => DeviceSettings.AsNoTracking().FirstOrDefault(s => s.Key == key)?.Value;

@@ -19,8 +19,11 @@ public sealed class Cart
     private readonly List<CartLine> _lines = [];
 
     public IReadOnlyList<CartLine> Lines => _lines;
+    /// <summary>The cashier's discount on the whole sale.</summary>
     public decimal Discount { get; set; }
     public CustomerHit? Customer { get; set; }
+    /// <summary>The coupon and loyalty points on the sale; their amounts come off with the discount.</summary>
+    public PromoState Promo { get; private set; } = new();
 
     /// <summary>Adds a catalogue product; a product already on a line without a note takes one more.</summary>
     public CartLine AddProduct(long productId, string name, string? nameEn, decimal unitPrice, bool taxable, decimal quantity = 1)
@@ -53,19 +56,21 @@ public sealed class Cart
         _lines.Clear();
         Discount = 0;
         Customer = null;
+        Promo = new PromoState();
     }
 
     /// <summary>The quantity of a product across its lines, for its tile.</summary>
     public decimal QuantityOf(long productId) => _lines.Where(l => l.ProductId == productId).Sum(l => l.Quantity);
 
     /// <summary>
-    /// The sums at a VAT rate (percent). The discount comes off the whole sale, so the VAT is
-    /// that of the taxable lines' share of what is left.
+    /// The sums at a VAT rate (percent). The discount (the cashier's, the coupon's and the
+    /// points') comes off the whole sale, so the VAT is that of the taxable lines' share of what
+    /// is left.
     /// </summary>
     public CartTotals Totals(decimal vatRate)
     {
         var subtotal = _lines.Sum(l => l.Total);
-        var discount = Math.Clamp(Discount, 0, subtotal);
+        var discount = Math.Clamp(Discount + Promo.CouponAmount + Promo.LoyaltyRedeem, 0, subtotal);
         var taxable = _lines.Where(l => l.Taxable).Sum(l => l.Total);
         var share = subtotal == 0 ? 0 : (subtotal - discount) / subtotal;
         var tax = Math.Round(taxable * share * vatRate / (100 + vatRate), 2);
@@ -75,6 +80,9 @@ public sealed class Cart
     /// <summary>The VAT in one line at the rate, before the sale's discount.</summary>
     public static decimal LineTax(CartLine line, decimal vatRate) =>
         line.Taxable ? Math.Round(line.Total * vatRate / (100 + vatRate), 2) : 0;
+
+    /// <summary>Puts back a line as it was held.</summary>
+    internal void Restore(CartLine line) => _lines.Add(line);
 
     private CartLine Append(CartLine line)
     {

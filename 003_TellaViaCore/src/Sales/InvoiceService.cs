@@ -90,6 +90,8 @@ public sealed class InvoiceService(AlvirelApi api)
             Network = taxable ? payment.Network : 0,
             Bank = taxable ? payment.Transfer : 0,
             PaymentMethod = payment.Method,
+            CouponCode = cart.Promo.CouponApplied ? cart.Promo.CouponCode : null,
+            LoyaltyPoints = cart.Promo.LoyaltyPoints,
             CustomerId = cart.Customer?.Id,
             CustomerName = cart.Customer?.Name,
             CustomerPhone = cart.Customer?.Phone,
@@ -126,6 +128,7 @@ public sealed class InvoiceService(AlvirelApi api)
             customerId = invoice.CustomerId, customer = invoice.CustomerName, customerPhone = invoice.CustomerPhone,
             total = invoice.Total, tax = invoice.Tax, discount = invoice.Discount, cash = invoice.Cash,
             network = invoice.Network, bank = invoice.Bank, paymentMethod = invoice.PaymentMethod, qr = invoice.QrPayload,
+            coupon = invoice.CouponCode, loyaltyPoints = invoice.LoyaltyPoints,
             lines = items.Select(i => new { productId = i.ProductId, name = i.Name, nameEn = i.NameEn, quantity = i.Quantity,
                 unitPrice = i.UnitPrice, total = i.Total, tax = i.Tax, note = i.Note }),
         }).ConfigureAwait(false);

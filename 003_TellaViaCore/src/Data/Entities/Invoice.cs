@@ -23,8 +23,12 @@ public sealed class Invoice
     public decimal Bank { get; set; }
     /// <summary>See <see cref="Sales.PaymentMethod"/>.</summary>
     public int PaymentMethod { get; set; } = 2;
-    /// <summary>Taken off the lines' sum, VAT included.</summary>
+    /// <summary>Taken off the lines' sum, VAT included: the cashier's discount, a coupon's and redeemed points'.</summary>
     public decimal Discount { get; set; }
+    /// <summary>The coupon applied to the sale.</summary>
+    public string? CouponCode { get; set; }
+    /// <summary>The customer's loyalty points redeemed on it.</summary>
+    public int LoyaltyPoints { get; set; }
     /// <summary>The platform customer it was sold to.</summary>
     public long? CustomerId { get; set; }
     public string? CustomerName { get; set; }
