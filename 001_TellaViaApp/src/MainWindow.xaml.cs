@@ -23,6 +23,9 @@ public partial class MainWindow : Window
 {
     private Func<FrameworkElement> _page;
 
+    /// <summary>The sale screen is kept while the user is signed in, so leaving it keeps the cart.</summary>
+    private SaleScreen? _sale;
+
     public MainWindow()
     {
         InitializeComponent();
@@ -44,9 +47,10 @@ public partial class MainWindow : Window
         Nav.Visibility = Session.Current() is null ? Visibility.Collapsed : Visibility.Visible;
         Nav.Children.Clear();
         NavItem("nav.dashboard", () => Show(Dashboard));
-        NavItem("nav.sale", () => Show(() => new SaleScreen()));
+        NavItem("nav.sale", () => Show(() => _sale ??= new SaleScreen()));
         NavItem("cashier.title", () => Show(() => new CashierDrawerView()));
         NavItem("settings.index_title", () => Show(SettingsIndex));
+        NavItem("nav.sign_out", SignOut);
         Page.Content = _page();
     }
 
@@ -99,6 +103,14 @@ public partial class MainWindow : Window
             Notify.Warn(result.Message ?? "");
             return;
         }
+    }
+
+    /// <summary>Ends the session, so the next cashier signs in (by PIN, when they set one up).</summary>
+    private void SignOut()
+    {
+        Session.SignOut();
+        _sale = null;
+        Show(SignIn);
     }
 
     private FrameworkElement Dashboard()

@@ -72,7 +72,7 @@ public sealed class ModalShell : ContentControl
             DockPanel.SetDock(bar, Dock.Bottom);
             layout.Children.Add(bar);
         }
-        Padding = BodyPadding;
+        Margin = BodyPadding;
         layout.Children.Add(ScrollContent
             ? new ScrollViewer { Content = this, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }
             : this);

@@ -104,7 +104,7 @@ public static class LocalReceipt
     }
 
     /// <summary>The phrase key that names a payment method.</summary>
-    public static string MethodKey(int method) => method switch
+    private static string MethodKey(int method) => method switch
     {
         (int)PaymentMethod.Card => "sales.pay_network",
         (int)PaymentMethod.Mixed => "sales.pay_split",

@@ -32,6 +32,7 @@ public partial class SaleScreen : UserControl
     private Cart _cart = new();
     private IReadOnlyList<CatalogProduct> _products = [];
     private List<ProductTile> _tiles = [];
+    private long? _category;
     private bool _paying;
 
     public SaleScreen()
@@ -50,10 +51,11 @@ public partial class SaleScreen : UserControl
                 Id = c.Id, Name = L.Instance.IsArabic || string.IsNullOrWhiteSpace(c.NameEn) ? c.Name : c.NameEn,
             }))
             .ToList();
-        ShowProducts(null);
         RenderCart();
         Loaded += (_, _) =>
         {
+            // The catalogue may have synced while the screen was away.
+            ShowProducts(_category);
             ShiftHint.Visibility = Session.Current() is { } user && ShiftService.Current(user.Id) is not null
                 ? Visibility.Collapsed : Visibility.Visible;
             if (scanning) ScanBox.Focus();
@@ -62,6 +64,7 @@ public partial class SaleScreen : UserControl
 
     private void ShowProducts(long? categoryId)
     {
+        _category = categoryId;
         _products = CatalogService.Products(categoryId);
         _tiles = _products.Select(p =>
         {
