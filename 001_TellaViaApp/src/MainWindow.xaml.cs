@@ -144,40 +144,22 @@ public partial class MainWindow : Window
         crumb.Set(L.Instance["nav.dashboard"], L.Instance["settings.index_title"]);
         crumb.Navigated += (_, level) => Up(level);
         var sections = new WrapPanel();
-        Section(sections, "settings.appearance_title", () =>
-        {
-            var view = new AppearanceView();
-            view.NavigateUp += (_, level) => Up(level);
-            return view;
-        });
-        Section(sections, "settings.cashier_type_title", () =>
-        {
-            var view = new CashierTypeView();
-            view.NavigateUp += (_, level) => Up(level);
-            return view;
-        });
-        Section(sections, "settings.kitchen_title", () =>
-        {
-            var view = new KitchenSectionsView();
-            view.NavigateUp += (_, level) => Up(level);
-            return view;
-        });
-        Section(sections, "settings.sync_title", () =>
-        {
-            var view = new SyncView();
-            view.NavigateUp += (_, level) => Up(level);
-            return view;
-        });
-        Section(sections, "settings.about_title", () =>
-        {
-            var view = new AboutView();
-            view.NavigateUp += (_, level) => Up(level);
-            return view;
-        });
+        Section(sections, "settings.appearance_title", () => Wired(new AppearanceView(), (v, up) => v.NavigateUp += up));
+        Section(sections, "settings.cashier_type_title", () => Wired(new CashierTypeView(), (v, up) => v.NavigateUp += up));
+        Section(sections, "settings.kitchen_title", () => Wired(new KitchenSectionsView(), (v, up) => v.NavigateUp += up));
+        Section(sections, "settings.sync_title", () => Wired(new SyncView(), (v, up) => v.NavigateUp += up));
+        Section(sections, "settings.about_title", () => Wired(new AboutView(), (v, up) => v.NavigateUp += up));
         var page = new StackPanel { Margin = new Thickness(24) };
         page.Children.Add(crumb);
         page.Children.Add(sections);
         return page;
+    }
+
+    /// <summary>A settings page whose breadcrumb leads back through <see cref="Up"/>.</summary>
+    private T Wired<T>(T view, Action<T, EventHandler<int>> navigateUp) where T : FrameworkElement
+    {
+        navigateUp(view, (_, level) => Up(level));
+        return view;
     }
 
     private void Section(Panel sections, string titleKey, Func<FrameworkElement> open)

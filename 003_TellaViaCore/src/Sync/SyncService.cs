@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using TellaVia.Core.Api;
 using TellaVia.Core.Data;
@@ -66,7 +67,8 @@ public sealed class SyncService(AlvirelApi api)
             local.StoreId = user.StoreId;
             local.Name = user.Name;
         }
-        db.SetSetting(Printing.KitchenSettings.PlatformKey, data.Kitchen.GetRawText());
+        if (data.Kitchen.ValueKind == JsonValueKind.Object)
+            db.SetSetting(Printing.KitchenSettings.PlatformKey, data.Kitchen.GetRawText());
         db.SaveChanges();
         transaction.Commit();
         return null;
