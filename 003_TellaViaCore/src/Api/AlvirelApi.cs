@@ -29,7 +29,7 @@ public sealed class AlvirelApi : IDisposable
 
     /// <summary>One sync group's data for a branch of the token's store.</summary>
     public Task<ApiResult<T>> SyncAsync<T>(int group, long branchId) =>
-        SendAsync<T>(HttpMethod.Get, $"sync/{group}?branchId={branchId}");
+        SendAsync<T>(HttpMethod.Get, string.Create(CultureInfo.InvariantCulture, $"sync/{group}?branchId={branchId}"));
 
     public Task<ApiResult<Data.Entities.Customer>> CreateCustomerAsync(string name, string phone) =>
         SendAsync<Data.Entities.Customer>(HttpMethod.Post, "customers", new { name, phone });
