@@ -379,6 +379,5 @@ public partial class SaleScreen : UserControl
     private static string Shown(string name, string? nameEn) =>
         L.Instance.IsArabic || string.IsNullOrWhiteSpace(nameEn) ? name : nameEn;
 
-    private string Money(decimal value) =>
-        value.ToString("N2", CultureInfo.InvariantCulture) + (_currency.Length > 0 ? " " + _currency : "");
+    private string Money(decimal value) => LabelVisual.Price(value, _currency);
 }
