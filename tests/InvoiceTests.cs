@@ -1,8 +1,6 @@
-using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using TellaVia.Core.Api;
 using TellaVia.Core.Auth;
-using TellaVia.Core.Data;
 using TellaVia.Core.Printing;
 using TellaVia.Core.Sales;
 using TellaVia.Core.Zatca;

@@ -1,6 +1,5 @@
 using TellaVia.Core.Api;
 using TellaVia.Core.Auth;
-using TellaVia.Core.Data;
 using TellaVia.Core.Media;
 using TellaVia.Core.Printing;
 using TellaVia.Core.Sales;

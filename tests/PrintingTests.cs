@@ -1,5 +1,4 @@
 using System.Text.Json;
-using TellaVia.Core.Data;
 using TellaVia.Core.Data.Entities;
 using TellaVia.Core.Printing;
 using TellaVia.Core.Sales;
