@@ -46,7 +46,8 @@ public sealed class PlatformTests
         Assert.Equal(2, db.Customers.Count());
         Assert.Equal(("البار", 32L), (KitchenSettings.Current().Sections.Single().Name, KitchenSettings.Current().Sections.Single().PrinterId));
         Assert.NotNull(ImageCache.PathFor(1, "coffee.png"));
-        Assert.Null(ImageCache.PathFor(1, "missing.png"));
+        var stock = CatalogService.Products(null).ToDictionary(p => p.Id, p => p.Stock);
+        Assert.Equal<decimal?>([18m, null], [stock[100], stock[101]]);
         Assert.InRange(SyncService.LastSyncedAt(2, 1, 1)!.Value, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
         Assert.Null(SyncService.LastSyncedAt(2, 1, 2));
     }

@@ -23,7 +23,7 @@ public sealed class Cart
     public decimal Discount { get; set; }
     public CustomerHit? Customer { get; set; }
     /// <summary>The coupon and loyalty points on the sale; their amounts come off with the discount.</summary>
-    public PromoState Promo { get; private set; } = new();
+    public PromoState Promo { get; internal set; } = new();
 
     /// <summary>Adds a catalogue product; a product already on a line without a note takes one more.</summary>
     public CartLine AddProduct(long productId, string name, string? nameEn, decimal unitPrice, bool taxable, decimal quantity = 1)

@@ -17,6 +17,8 @@ public sealed record CatalogProduct
     public string Name { get; init; } = "";
     public string? NameEn { get; init; }
     public decimal Price { get; init; }
+    /// <summary>The quantity on hand; null when the platform keeps no count.</summary>
+    public decimal? Stock { get; init; }
 }
 
 /// <summary>A package a product also sells in, as its product page lists it.</summary>
@@ -75,6 +77,6 @@ public static class CatalogService
 
     private static CatalogProduct Of(Product p) => new()
     {
-        Id = p.Id, CategoryId = p.CategoryId, Image = p.Image, Number = p.Number, Name = p.Name, NameEn = p.NameEn, Price = p.Price,
+        Id = p.Id, CategoryId = p.CategoryId, Image = p.Image, Number = p.Number, Name = p.Name, NameEn = p.NameEn, Price = p.Price, Stock = p.Stock,
     };
 }

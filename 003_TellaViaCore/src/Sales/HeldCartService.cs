@@ -11,7 +11,7 @@ public sealed record HeldCartInfo(long LocalId, string Label, int LineCount, Dat
 /// <summary>Sales put aside on this till, each user's own.</summary>
 public static class HeldCartService
 {
-    private sealed record Payload(List<CartLine> Lines, decimal Discount, CustomerHit? Customer);
+    private sealed record Payload(List<CartLine> Lines, decimal Discount, CustomerHit? Customer, PromoState? Promo);
 
     /// <summary>Puts the cart aside under the customer's name, else its first item's.</summary>
     public static long Hold(Cart cart, long storeId, long userId)
@@ -24,7 +24,7 @@ public static class HeldCartService
             UserId = userId,
             Label = cart.Customer?.Name is { Length: > 0 } name ? name : cart.Lines[0].Name,
             CreatedAt = DateTime.Now,
-            Payload = JsonSerializer.Serialize(new Payload(cart.Lines.ToList(), cart.Discount, cart.Customer)),
+            Payload = JsonSerializer.Serialize(new Payload(cart.Lines.ToList(), cart.Discount, cart.Customer, cart.Promo)),
         };
         db.HeldCarts.Add(held);
         db.SaveChanges();
@@ -47,9 +47,8 @@ public static class HeldCartService
         dropped = stale.Count;
         return held.Except(stale).Select(h =>
         {
-            var payload = Read(h);
-            return new HeldCartInfo(h.LocalId, h.Label, payload.Lines.Count, h.CreatedAt,
-                payload.Lines.Sum(l => l.Total) - payload.Discount);
+            var cart = ToCart(Read(h));
+            return new HeldCartInfo(h.LocalId, h.Label, cart.Lines.Count, h.CreatedAt, cart.Totals(0).Total);
         }).ToList();
     }
 
@@ -58,9 +57,7 @@ public static class HeldCartService
     {
         using var db = PosDatabase.Open();
         if (db.HeldCarts.Find(localId) is not { } held) return null;
-        var payload = Read(held);
-        var cart = new Cart { Discount = payload.Discount, Customer = payload.Customer };
-        foreach (var line in payload.Lines) cart.Restore(line);
+        var cart = ToCart(Read(held));
         db.HeldCarts.Remove(held);
         db.SaveChanges();
         return cart;
@@ -73,5 +70,13 @@ public static class HeldCartService
     }
 
     private static Payload Read(HeldCart held) =>
-        JsonSerializer.Deserialize<Payload>(held.Payload) ?? new Payload([], 0, null);
+        JsonSerializer.Deserialize<Payload>(held.Payload) ?? new Payload([], 0, null, null);
+
+    /// <summary>The cart as it was held, with its promotions; their amounts are refreshed when it is recalled.</summary>
+    private static Cart ToCart(Payload payload)
+    {
+        var cart = new Cart { Discount = payload.Discount, Customer = payload.Customer, Promo = payload.Promo ?? new PromoState() };
+        foreach (var line in payload.Lines) cart.Restore(line);
+        return cart;
+    }
 }

@@ -26,36 +26,39 @@ namespace TellaVia.App.Views.Sales;
 /// </summary>
 public partial class SaleScreen : UserControl
 {
-    private readonly string _currency;
-    private readonly decimal _vatRate;
-    private readonly long _storeId;
+    private string _currency = "";
+    private decimal _vatRate;
+    private long _storeId;
     private Cart _cart = new();
     private IReadOnlyList<CatalogProduct> _products = [];
     private List<ProductTile> _tiles = [];
     private long? _category;
     private bool _paying;
+    /// <summary>The latest refresh of the sale's promotions; each waits for the one before, and pay waits for it.</summary>
+    private Task _promoRefresh = Task.CompletedTask;
 
     public SaleScreen()
     {
         InitializeComponent();
-        var store = DeviceScope.ActiveStore();
-        _currency = store?.CurrencyCode ?? "";
-        _vatRate = store?.VatRate ?? 0;
-        _storeId = DeviceScope.Resolve().StoreId;
-        var scanning = AppPrefs.Current.CashierType == "barcode";
-        ScanPane.Visibility = scanning ? Visibility.Visible : Visibility.Collapsed;
-        ProductPane.Visibility = scanning ? Visibility.Collapsed : Visibility.Visible;
-        CategoryList.ItemsSource = new[] { new CategoryChip { Id = 0, Name = L.Instance["sales.all_categories"], Selected = true } }
-            .Concat(CatalogService.Categories().Select(c => new CategoryChip
-            {
-                Id = c.Id, Name = L.Instance.IsArabic || string.IsNullOrWhiteSpace(c.NameEn) ? c.Name : c.NameEn,
-            }))
-            .ToList();
-        RenderCart();
         Loaded += (_, _) =>
         {
-            // The catalogue may have synced while the screen was away.
+            // The store, the catalogue, the language and the cashier type may have changed while the screen was away.
+            var store = DeviceScope.ActiveStore();
+            _currency = store?.CurrencyCode ?? "";
+            _vatRate = store?.VatRate ?? 0;
+            _storeId = DeviceScope.Resolve().StoreId;
+            var scanning = AppPrefs.Current.CashierType == "barcode";
+            ScanPane.Visibility = scanning ? Visibility.Visible : Visibility.Collapsed;
+            ProductPane.Visibility = scanning ? Visibility.Collapsed : Visibility.Visible;
+            CategoryList.ItemsSource = new[] { new CategoryChip { Id = 0, Name = L.Instance["sales.all_categories"], Selected = _category is null } }
+                .Concat(CatalogService.Categories().Select(c => new CategoryChip
+                {
+                    Id = c.Id, Name = L.Instance.IsArabic || string.IsNullOrWhiteSpace(c.NameEn) ? c.Name : c.NameEn,
+                    Selected = c.Id == _category,
+                }))
+                .ToList();
             ShowProducts(_category);
+            RenderCart();
             ShiftHint.Visibility = Session.Current() is { } user && ShiftService.Current(user.Id) is not null
                 ? Visibility.Collapsed : Visibility.Visible;
             if (scanning) ScanBox.Focus();
@@ -66,13 +69,16 @@ public partial class SaleScreen : UserControl
     {
         _category = categoryId;
         _products = CatalogService.Products(categoryId);
+        var appearance = new GridCardAppearance(AppPrefs.Current);
         _tiles = _products.Select(p =>
         {
             var name = Shown(p.Name, p.NameEn);
             var tile = new ProductTile
             {
                 Id = p.Id, Display = name, Initial = name.Length > 0 ? name[..1] : "", Sellable = true,
-                PriceText = Money(p.Price),
+                PriceText = Money(p.Price), Appearance = appearance,
+                Photo = Photos.Load(_storeId, p.Image, appearance.PhotoWidth),
+                StockText = p.Stock?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
             };
             tile.TileWidth = tile.Appearance.MinWidth;
             return tile;
@@ -95,21 +101,28 @@ public partial class SaleScreen : UserControl
     {
         if (e.Key != Key.Enter || ScanBox.Text.Trim().Length == 0) return;
         e.Handled = true;
-        if (CatalogService.ByNumber(ScanBox.Text) is { } product) Add(product);
-        else Notify.Warn(L.Instance["sales.barcode_unknown"]);
+        if (CatalogService.ByNumber(ScanBox.Text) is { } product)
+        {
+            Add(product);
+            Sounds.Success();
+        }
+        else
+        {
+            Sounds.Error();
+            Notify.Warn(L.Instance["sales.barcode_unknown"]);
+        }
         ScanBox.Clear();
     }
 
     private void Add(CatalogProduct product)
     {
         _cart.AddProduct(product.Id, product.Name, product.NameEn, product.Price, _vatRate > 0);
-        RenderCart();
+        CartChanged();
     }
 
     /// <summary>Redraws the cart, its totals and the quantities the tiles show.</summary>
     private void RenderCart()
     {
-        var images = _products.ToDictionary(p => p.Id, p => p.Image);
         CartList.ItemsSource = _cart.Lines.Select(l =>
         {
             var name = Shown(l.Name, l.NameEn);
@@ -118,7 +131,6 @@ public partial class SaleScreen : UserControl
                 Key = l.Key,
                 Display = name,
                 Initial = name.Length > 1 ? name[..2] : name,
-                Photo = l.ProductId is { } id ? Photos.Load(_storeId, images.GetValueOrDefault(id), 72) : null,
                 QtyText = l.Quantity.ToString("0.##", CultureInfo.InvariantCulture),
                 TotalText = Money(l.Total),
                 Note = l.Note ?? "",
@@ -139,6 +151,28 @@ public partial class SaleScreen : UserControl
         foreach (var tile in _tiles) tile.UpdateCartQuantity(_cart.QuantityOf(tile.Id));
     }
 
+    /// <summary>Redraws the cart after its lines or its customer changed, and refreshes its promotions for it.</summary>
+    private void CartChanged()
+    {
+        RenderCart();
+        _promoRefresh = RefreshPromoAsync(_promoRefresh);
+    }
+
+    /// <summary>
+    /// While a coupon or points are on the sale, sets their amounts again for the sale as it now
+    /// stands, after the refresh before it; a coupon that no longer holds is dropped, and the
+    /// cashier is told why.
+    /// </summary>
+    private async Task RefreshPromoAsync(Task previous)
+    {
+        await previous;
+        var cart = _cart;
+        if (cart.Promo is { CouponApplied: false, UseLoyalty: false }) return;
+        var result = await PromoAsync(s => s.RefreshAsync(cart.Promo, cart.Totals(_vatRate).Subtotal, cart.Customer?.Id));
+        if (result.Error is { } error) Notify.Warn(error);
+        if (cart == _cart) RenderCart();
+    }
+
     private CartLine? Line(object sender) =>
         sender is FrameworkElement { Tag: string key } ? _cart.Lines.FirstOrDefault(l => l.Key == key) : null;
 
@@ -146,21 +180,21 @@ public partial class SaleScreen : UserControl
     {
         if (Line(sender) is not { } line) return;
         _cart.SetQuantity(line.Key, line.Quantity + 1);
-        RenderCart();
+        CartChanged();
     }
 
     private void Decrease_Click(object sender, RoutedEventArgs e)
     {
         if (Line(sender) is not { } line) return;
         _cart.SetQuantity(line.Key, line.Quantity - 1);
-        RenderCart();
+        CartChanged();
     }
 
     private void Remove_Click(object sender, RoutedEventArgs e)
     {
         if (Line(sender) is not { } line) return;
         _cart.Remove(line.Key);
-        RenderCart();
+        CartChanged();
     }
 
     private void Note_Click(object sender, RoutedEventArgs e)
@@ -187,7 +221,7 @@ public partial class SaleScreen : UserControl
             if (!item.Validate()) return;
             _cart.AddManual(item.ItemName, item.Price, item.Quantity, item.Taxable);
             shell.Close();
-            RenderCart();
+            CartChanged();
         }
         item.Confirmed += (_, _) => Apply();
         ((Button)shell.Footer!).Click += (_, _) => Apply();
@@ -202,20 +236,26 @@ public partial class SaleScreen : UserControl
         });
         picker.Picked += (_, customer) =>
         {
+            if (customer.Id != _cart.Customer?.Id) DropPoints();
             _cart.Customer = customer;
             shell.Close();
-            RenderCart();
+            CartChanged();
         };
     }
 
     private void ClearCustomer_Click(object sender, RoutedEventArgs e)
     {
         _cart.Customer = null;
+        DropPoints();
+        CartChanged();
+    }
+
+    private void DropPoints()
+    {
         // Points belong to the customer who had them.
         _cart.Promo.UseLoyalty = false;
         _cart.Promo.LoyaltyPoints = 0;
         _cart.Promo.LoyaltyRedeem = 0;
-        RenderCart();
     }
 
     /// <summary>The discount, with the coupon and the loyalty points the platform rules.</summary>
@@ -276,7 +316,7 @@ public partial class SaleScreen : UserControl
             if (_cart.Lines.Count > 0) HeldCartService.Hold(_cart, _storeId, user.Id);
             _cart = HeldCartService.Recall(localId) ?? new Cart();
             shell.Close();
-            RenderCart();
+            CartChanged();
         };
     }
 
@@ -301,17 +341,18 @@ public partial class SaleScreen : UserControl
     }
 
     private async void PayCash_Click(object sender, RoutedEventArgs e) =>
-        await PayAsync(new PaymentDecision { Cash = _cart.Totals(_vatRate).Total, PaymentMethod = (int)PaymentMethod.Cash });
+        await PayAsync(total => new PaymentDecision { Cash = total, PaymentMethod = (int)PaymentMethod.Cash });
 
     private async void PayCard_Click(object sender, RoutedEventArgs e) =>
-        await PayAsync(new PaymentDecision { Network = _cart.Totals(_vatRate).Total, PaymentMethod = (int)PaymentMethod.Card });
+        await PayAsync(total => new PaymentDecision { Network = total, PaymentMethod = (int)PaymentMethod.Card });
 
     /// <summary>
-    /// Issues the invoice in the cashier's open shift, prints the kitchen's tickets when the
-    /// kitchen prints, uploads it in the background and shows the result; its closing starts the
+    /// Issues the invoice in the cashier's open shift, with the promotions as last refreshed and
+    /// the payment <paramref name="decide"/> makes of its total, prints the kitchen's tickets when
+    /// the kitchen prints, uploads it and shows the result as read back; its closing starts the
     /// next sale.
     /// </summary>
-    private async Task PayAsync(PaymentDecision decision)
+    private async Task PayAsync(Func<decimal, PaymentDecision> decide)
     {
         if (_paying || Session.Current() is not { } user || _cart.Lines.Count == 0) return;
         if (ShiftService.Current(user.Id) is null)
@@ -322,13 +363,15 @@ public partial class SaleScreen : UserControl
         _paying = true;
         try
         {
+            await _promoRefresh;
+            var decision = decide(_cart.Totals(_vatRate).Total);
             var invoice = InvoiceService.Issue(_cart, new Payment(decision.Cash, decision.Network, decision.Transfer,
                 decision.Change, decision.PaymentMethod, decision.InvoiceType), user);
             if (KitchenSettings.Current().Enabled
                 && await KitchenPrinting.PrintAsync(invoice.LocalUuid) is { Failures.Count: > 0 } kitchen)
                 Notify.Warn(string.Join(Environment.NewLine, kitchen.Failures));
-            _ = UploadAsync(invoice.LocalUuid, user);
-            await IssueSuccess.ShowAsync(invoice, automatic: true, NewSale);
+            await UploadAsync(invoice.LocalUuid, user);
+            await IssueSuccess.ShowAsync(IssuedDocument.FromLocal(invoice.LocalUuid) ?? invoice, automatic: true, NewSale);
         }
         catch (Exception ex) when (ex is InvalidOperationException or DbUpdateException or Microsoft.Data.Sqlite.SqliteException)
         {

@@ -14,4 +14,6 @@ public sealed class Product
     public decimal Price { get; set; }
     /// <summary>The picture's file name in the image cache.</summary>
     public string? Image { get; set; }
+    /// <summary>The quantity on hand as the platform last synced it; null where it keeps no count.</summary>
+    public decimal? Stock { get; set; }
 }
