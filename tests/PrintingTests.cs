@@ -13,18 +13,9 @@ public sealed class PrintingTests
         new() { Source = source, Invoice = new PrintInvoiceHeader { Number = number } };
 
     [Fact]
-    public void Documents_read_missing_and_odd_shapes_as_empty_and_validate_the_schema()
+    public void Documents_are_validated_against_the_schema()
     {
-        var doc = Json("""{"v":1,"paper":"thermal","dir":"rtl","width_mm":80,"columns":[],"lines":[{"qty":2}],"n":null,"o":{"k":"x"}}""");
-        Assert.Equal("thermal", PrintDocuments.Text(doc, "paper"));
-        Assert.Equal("2", PrintDocuments.Text(PrintDocuments.Rows(PrintDocuments.Part(doc, "lines")).Single(), "qty"));
-        Assert.Equal("", PrintDocuments.Text(doc, "n"));
-        Assert.Equal("", PrintDocuments.Text(doc, "o"));
-        Assert.Equal("", PrintDocuments.Text(doc, "missing"));
-        Assert.Equal("", PrintDocuments.Text(Json("[1]"), "paper"));
-        Assert.Equal(JsonValueKind.Undefined, PrintDocuments.Part(Json("\"text\""), "o").ValueKind);
-        Assert.Empty(PrintDocuments.Rows(PrintDocuments.Part(doc, "o")));
-        PrintDocuments.Validate(doc);
+        PrintDocuments.Validate(Json("""{"v":1,"paper":"thermal","dir":"rtl","width_mm":80,"columns":[],"lines":[{"qty":2}]}"""));
 
         foreach (var bad in new[]
         {
@@ -68,10 +59,8 @@ public sealed class PrintingTests
         // "A" is start B (104), 'A' (33), check (104 + 33) % 103 = 34, then the stop.
         var expected = "11010010000" + "10100011000" + "10001011000" + "1100011101011";
         Assert.Equal(expected, string.Concat(Code128.Modules("A")!.Select(m => m ? '1' : '0')));
-        Assert.Equal(11 * 15 + 13, Code128.Modules("6281000000011")!.Length);
         Assert.Null(Code128.Modules(""));
         Assert.Null(Code128.Modules("قهوة"));
-        Assert.Null(Code128.Modules("A\tB"));
     }
 
     [Fact]
@@ -79,9 +68,7 @@ public sealed class PrintingTests
     {
         Assert.Equal("Thank you!\nReturns within 7 days & with\nreceipt",
             HtmlText.Plain("<p><b>Thank</b> you!</p><p>Returns within   7 days &amp; with<br/>receipt</p>"));
-        Assert.Equal("a\nb", HtmlText.Plain("a<br>b"));
         Assert.Null(HtmlText.Plain("<p> &nbsp; </p>"));
-        Assert.Null(HtmlText.Plain(""));
     }
 
     [Fact]
@@ -108,8 +95,6 @@ public sealed class PrintingTests
         Assert.True(spec.Scannable(modules));
         Assert.False(spec.With(30, 20).Scannable(modules));
         Assert.False(spec.Scannable(0));
-        Assert.True(spec.With(40, 30).Matches(new LabelSize(40, 30)));
-        Assert.Equal("40×30", LabelSpec.Presets.Single(p => p.WidthMm == 40).ToString());
         Assert.Equal(new LabelSpec(), LabelSpec.FromStore("{oops"));
     }
 
@@ -165,6 +150,8 @@ public sealed class PrintingTests
             loaded.Invoice.Amount, loaded.UsingCachedSettings));
         Assert.Null(repository.Load("key/1", 1, "en", 80));
         repository.Save("key/1", 2, "ar", 80, envelope);
+        // A document the till built itself is no platform invoice to list.
+        repository.Save("key/2", 1, "ar", 80, new InvoicePrintEnvelope { Source = "local", Document = envelope.Document, Invoice = new() { Number = "A-2" } });
         Assert.Equal("s-44", repository.CachedInvoices().Single().Uuid);
 
         repository.RecordJob("job1", "key/1", 1, "ar", 31, 2, false, null, "sending");

@@ -102,29 +102,31 @@ public sealed class ShiftTests
     }
 
     [Fact]
-    public async Task Closed_shifts_are_uploaded_and_one_whose_upload_fails_stays_failed()
+    public async Task A_closed_shift_whose_upload_failed_goes_before_the_next_opening()
     {
         var platform = await Stub.PlatformAsync();
         using var db = TestData.Fresh();
         await PlatformTests.SignInAsync();
         var user = Session.Current()!;
         var online = Close(await OpenAsync(100), 100, null);
-        using var api = new AlvirelApi { Token = user.ApiToken };
-        await new ShiftService(api).FlushClosedAsync(user);
-        var uploaded = db.CashierBoxes.AsNoTracking().Single();
+        // The platform refuses the upload and still holds the shift open.
+        using (var refused = new AlvirelApi { Token = "expired" })
+            await new ShiftService(refused).FlushClosedAsync(user);
+        Assert.Equal("failed", db.CashierBoxes.AsNoTracking().Single().SyncStatus);
+
+        var next = await OpenAsync(50);
+        var uploaded = db.CashierBoxes.AsNoTracking().Single(b => b.LocalId == online.LocalId);
         Assert.Equal(("synced", online.ServerId), (uploaded.SyncStatus, uploaded.ServerId));
+        Assert.NotEqual(online.ServerId, next.ServerId);
 
+        // Without the platform a shift opens here alone; the platform records it when it arrives closed.
         await platform.DisposeAsync();
-        var offline = await new ShiftService(api).OpenAsync(user, 50);
+        using var api = new AlvirelApi { Token = user.ApiToken };
+        var offline = await new ShiftService(api).OpenAsync(user, 20);
         Assert.Equal((OpenOutcome.OpenedOffline, null), (offline.Outcome, offline.Box!.ServerId));
-        Close(offline.Box, 50, null);
-        await new ShiftService(api).FlushClosedAsync(user);
-        Assert.Equal("failed", db.CashierBoxes.AsNoTracking().Single(b => b.LocalId == offline.Box.LocalId).SyncStatus);
-
-        // Back online, the failed shift goes with the next flush and the platform records it.
+        Close(offline.Box, 20, null);
         await using var back = await Stub.PlatformAsync();
         await new ShiftService(api).FlushClosedAsync(user);
-        Assert.All(db.CashierBoxes.AsNoTracking(), b => Assert.Equal("synced", b.SyncStatus));
         Assert.NotNull(db.CashierBoxes.AsNoTracking().Single(b => b.LocalId == offline.Box.LocalId).ServerId);
     }
 

@@ -1,3 +1,4 @@
+// Part of the stand-in for the maker's platform (see Program.cs): uploaded invoices, their print documents, PDFs and e-mails.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -142,7 +143,8 @@ internal static class Invoices
             ["customer"] = (string?)invoice["customer"] is { Length: > 0 } customer
                 ? new JsonArray(Row(T("العميل", "Customer"), customer, false)) : new JsonArray(),
             ["meta"] = new JsonArray(Row(T("رقم الفاتورة", "Invoice no."), (string?)invoice["number"], true),
-                Row(T("التاريخ", "Date"), (string?)invoice["issuedAt"], true)),
+                Row(T("التاريخ", "Date"), DateTime.TryParse((string?)invoice["issuedAt"], CultureInfo.InvariantCulture,
+                    DateTimeStyles.RoundtripKind, out var issuedAt) ? issuedAt.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) : null, true)),
             ["columns"] = new JsonArray(
                 new JsonObject { ["key"] = "name", ["label"] = T("الصنف", "Item"), ["w"] = null },
                 new JsonObject { ["key"] = "qty", ["label"] = T("الكمية", "Qty"), ["w"] = "15%" },
@@ -155,8 +157,13 @@ internal static class Invoices
                 ["total"] = Amount(l, "total"),
                 ["_sub"] = (string?)l["note"] ?? "",
             }).ToArray()),
-            ["totals"] = new JsonArray(Row(T("الضريبة", "VAT"), Amount(invoice, "tax"), true),
-                Row(T("الإجمالي", "Total"), Amount(invoice, "total"), true)),
+            ["totals"] = new JsonArray(new[]
+            {
+                Row(T("المجموع", "Subtotal"), lines.Sum(l => (decimal?)l["total"] ?? 0).ToString("0.00", CultureInfo.InvariantCulture), true),
+                Amount(invoice, "discount") is var discount && discount != "0.00" ? Row(T("الخصم", "Discount"), "-" + discount, true) : null,
+                Row(T("الضريبة", "VAT"), Amount(invoice, "tax"), true),
+                Row(T("الإجمالي", "Total"), Amount(invoice, "total"), true),
+            }.OfType<JsonNode>().ToArray()),
             ["payments"] = payments,
             ["qr"] = qr,
             ["barcode"] = null,

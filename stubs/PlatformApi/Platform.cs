@@ -1,3 +1,4 @@
+// Part of the stand-in for the maker's platform (see Program.cs): sign-in, the sync groups, pictures, customers and shifts.
 using System.Text.Json.Nodes;
 
 namespace TellaVia.Stubs.PlatformApi;

@@ -1,3 +1,4 @@
+// Part of the stand-in for the maker's platform (see Program.cs): coupons and loyalty points.
 using System.Globalization;
 using System.Text.Json.Nodes;
 using static TellaVia.Stubs.PlatformApi.Platform;

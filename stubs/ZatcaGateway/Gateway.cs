@@ -1,3 +1,4 @@
+// Part of the stand-in for ZATCA's e-invoicing gateway (see Program.cs): reporting, with the checks it can make.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;

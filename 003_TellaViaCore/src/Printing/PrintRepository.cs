@@ -38,7 +38,10 @@ public sealed class PrintRepository(long storeId, long branchId, long userId)
     public void Save(string invoiceKey, int type, string language, int width, InvoicePrintEnvelope document) =>
         Write(DocumentFile(invoiceKey, type, language, width), document);
 
-    /// <summary>The invoices the cache holds a document for, once each.</summary>
+    /// <summary>
+    /// The platform's invoices the cache holds a document for, once each; a document the till
+    /// built itself has no id, and the platform would not know it.
+    /// </summary>
     public IEnumerable<PrintInvoiceHeader> CachedInvoices()
     {
         var folder = Path.Combine(Folder, "documents");
@@ -46,7 +49,8 @@ public sealed class PrintRepository(long storeId, long branchId, long userId)
         return Directory.EnumerateFiles(folder, "*.json")
             .Select(f => JsonSerializer.Deserialize<InvoicePrintEnvelope>(File.ReadAllText(f), Json)?.Invoice)
             .OfType<PrintInvoiceHeader>()
-            .DistinctBy(h => h.Id > 0 ? h.Id.ToString(CultureInfo.InvariantCulture) : "#" + h.Number)
+            .Where(h => h.Id > 0)
+            .DistinctBy(h => h.Id)
             .ToList();
     }
 

@@ -208,10 +208,12 @@ public sealed class ShiftService(AlvirelApi api)
 
     /// <summary>
     /// Opens a shift for the user in the device's branch, after asking the platform, which may
-    /// already hold one open for them. Without a platform the shift opens here alone.
+    /// already hold one open for them. The user's closed shifts that wait for upload go first, so
+    /// the platform does not hold one of them open still. Without a platform the shift opens here alone.
     /// </summary>
     public async Task<OpenResult> OpenAsync(PosUser user, decimal startAmount)
     {
+        await FlushClosedAsync(user).ConfigureAwait(false);
         var (storeId, branchId) = DeviceScope.Resolve();
         var result = await api.OpenShiftAsync(branchId, startAmount).ConfigureAwait(false);
         if (result.Data is { Adopted: true } existing) return new OpenResult(OpenOutcome.ServerOpenAdopted, existing.Id, null);

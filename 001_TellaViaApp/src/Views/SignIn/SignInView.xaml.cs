@@ -66,7 +66,8 @@ public partial class SignInView : UserControl
 
     private void Password_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter) SignIn_Click(sender, e);
+        // The disabled button marks a sign-in that is running; Enter waits for it too.
+        if (e.Key == Key.Enter && SignInButton.IsEnabled) SignIn_Click(sender, e);
     }
 
     private void Pin_KeyDown(object sender, KeyEventArgs e)
