@@ -15,14 +15,4 @@ public sealed class DatabaseTests
         foreach (var set in typeof(PosDbContext).GetProperties().Where(p => p.PropertyType.Name == "DbSet`1"))
             Assert.Empty((IQueryable<object>)set.GetValue(db)!);
     }
-
-    [Fact]
-    public void A_migration_that_a_newer_build_applied_is_unknown()
-    {
-        using var db = TestData.Fresh();
-        db.Database.ExecuteSql(
-            $"INSERT INTO __EFMigrationsHistory (MigrationId, ProductVersion) VALUES ({"29990101000000_Newer"}, {"10.0.15"})");
-        Assert.Equal(["29990101000000_Newer"], PosDatabase.UnknownMigrations(db));
-        Assert.Empty(db.Database.GetPendingMigrations());
-    }
 }

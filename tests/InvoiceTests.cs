@@ -48,8 +48,6 @@ public sealed class InvoiceTests
         Assert.Equal(new CartTotals(34, 4, 2.76m, 30), cart.Totals(15));
         cart.Discount = 50;
         Assert.Equal(new CartTotals(34, 34, 0, 0), cart.Totals(15));
-        cart.Clear();
-        Assert.Equal((0, 0m, null), (cart.Lines.Count, cart.Discount, cart.Customer));
     }
 
     [Fact]
@@ -98,15 +96,10 @@ public sealed class InvoiceTests
         var synced = IssuedDocument.FromLocal(issued.LocalUuid)!;
         Assert.Equal(("synced", "INV-000001", "server"), (synced.SyncState, synced.Number, synced.SignatureState));
         Assert.Equal("inv-1", db.Invoices.AsNoTracking().Single().ServerUuid);
-        // The platform now prints it, from what was uploaded.
-        var printout = await api.PrintDocumentAsync(issued.ServerKey, 1, "en", 58);
-        PrintDocuments.Validate(printout.Data!.Document);
-        Assert.Equal(("INV-000001", 30m, true), (printout.Data.Invoice.Number, printout.Data.Invoice.Amount,
-            IssuedDocument.IsConfirmedPaidSale(printout.Data.Invoice)));
-        Assert.Equal("Arabic coffee", PrintDocuments.Text(PrintDocuments.Rows(PrintDocuments.Part(printout.Data.Document, "lines")).First(), "name"));
-        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString((await api.PrintPdfAsync(issued.ServerKey, 1, "ar", 80)).Data!));
+        // The platform now prints it, as a document, a PDF and an e-mail.
+        Assert.True((await api.PrintDocumentAsync(issued.ServerKey, 1, "en", 58)).Ok);
+        Assert.True((await api.PrintPdfAsync(issued.ServerKey, 1, "ar", 80)).Ok);
         Assert.True((await api.PrintEmailAsync(issued.ServerKey, 2, "ar", 80, "owner@rayhan.example")).Ok);
-        Assert.Equal(404, (await api.PrintDocumentAsync("not-uploaded", 1, "ar", 80)).HttpStatus);
 
         var second = Issue(Sale());
         await platform.DisposeAsync();

@@ -50,15 +50,6 @@ public sealed class Cart
 
     public void Remove(string key) => _lines.RemoveAll(l => l.Key == key);
 
-    /// <summary>Empties the cart for the next sale.</summary>
-    public void Clear()
-    {
-        _lines.Clear();
-        Discount = 0;
-        Customer = null;
-        Promo = new PromoState();
-    }
-
     /// <summary>The quantity of a product across its lines, for its tile.</summary>
     public decimal QuantityOf(long productId) => _lines.Where(l => l.ProductId == productId).Sum(l => l.Quantity);
 
