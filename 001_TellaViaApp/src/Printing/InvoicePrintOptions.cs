@@ -88,8 +88,8 @@ internal static class InvoicePrintOptions
             SupportsA4(p.Name)))
         {
             // A queue already offered through a saved printer row is skipped, compared
-            // case-insensitively.
-            if (choices.Any(p => string.Equals(p.Printer.SystemName, printer.Name, StringComparison.OrdinalIgnoreCase))) continue;
+            // case-insensitively by system name, or by name when the row has none.
+            if (choices.Any(p => string.Equals(p.Printer.SystemName ?? p.Printer.Name, printer.Name, StringComparison.OrdinalIgnoreCase))) continue;
             // The first 8 bytes of the name's SHA-256 are read, the sign bit is cleared and the
             // result is negated. The same name therefore gets the same id on every call, so a
             // saved choice can match it again.

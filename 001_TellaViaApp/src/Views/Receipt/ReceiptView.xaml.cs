@@ -69,6 +69,7 @@ public partial class ReceiptView : UserControl
         if (!string.IsNullOrWhiteSpace(model.QrPayload))
         {
             QrImage.Source = ToImage(PairingService.QrPng(model.QrPayload, 6));
+            QrImage.Visibility = Visibility.Visible;
             QrCaption.Text = phrases["receipt.zatca_caption"];
             QrBlock.Visibility = Visibility.Visible;
         }
@@ -77,8 +78,8 @@ public partial class ReceiptView : UserControl
             QrBlock.Visibility = Visibility.Collapsed;
         }
 
-        // A ready-made QR picture from the backend replaces the generated code.
-        if (!string.IsNullOrWhiteSpace(model.QrDataUri))
+        // A ready-made QR picture from the backend replaces the generated code when it decodes.
+        if (!string.IsNullOrWhiteSpace(model.QrDataUri) && TryDecode(model.QrDataUri, out _))
         {
             // This runs after the payload branch, so a backend picture wins even when a payload
             // exists. It is forced to the same square size as the generated code.

@@ -90,6 +90,16 @@ public sealed class CategoryChip : INotifyPropertyChanged
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
         }
     }
-    public bool Selected { get; set; }
+    private bool _selected;
+    public bool Selected
+    {
+        get => _selected;
+        set
+        {
+            if (_selected == value) return;
+            _selected = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Selected)));
+        }
+    }
     public event PropertyChangedEventHandler? PropertyChanged;
 }

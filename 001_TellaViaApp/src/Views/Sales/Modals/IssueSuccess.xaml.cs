@@ -60,7 +60,9 @@ public partial class IssueSuccess : UserControl
         _initializing = false;
         Loaded += async (_, _) =>
         {
-            await ReloadAsync();
+            // After a failed silent print the preview is already loaded; reloading it would clear
+            // the print error in Feedback.
+            if (!_autoAttempted || _document is null) await ReloadAsync();
             // The loaded handler prints at most once. _autoAttempted is already set when ShowAsync
             // tried a silent print that failed and fell back to showing the modal, so the failed
             // job is not sent again.
@@ -164,7 +166,7 @@ public partial class IssueSuccess : UserControl
         if (_busy) return;
         if (!_invoice.CanPrint)
         {
-            Feedback.Text = L.Instance[_invoice.Successful ? "print.promo_pending" : "print.issue_failed_hint"];
+            Feedback.Text = _invoice.Successful ? L.Instance["print.promo_pending"] : _invoice.Error ?? L.Instance["print.issue_failed_hint"];
             LoadingText.Text = Feedback.Text;
             Buttons();
             return;

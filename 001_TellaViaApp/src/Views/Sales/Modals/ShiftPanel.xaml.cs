@@ -191,6 +191,8 @@ public partial class ShiftPanel : UserControl
 
     private void Counted_TextChanged(object sender, TextChangedEventArgs e) => UpdateVariance();
 
+    private void Reason_TextChanged(object sender, TextChangedEventArgs e) => RefreshFooter();
+
     /// <summary>
     /// Live expected-vs-counted difference. Shortage is danger, surplus warn, exact equality neutral;
     /// financial state never relies on colour alone because the label is always rendered.
@@ -285,7 +287,19 @@ public partial class ShiftPanel : UserControl
         // variance, in case a timer render changed Expected. The reason is sent only when the
         // count is off and the text box is not blank.
         var diff = Math.Round(counted - Totals().Expected, 2);
-        var box = ShiftService.Close(_box, counted, diff == 0 ? null : ReasonBox.Text.Trim() is { Length: > 0 } reason ? reason : null);
+        CashierBox box;
+        try
+        {
+            box = ShiftService.Close(_box, counted, diff == 0 ? null : ReasonBox.Text.Trim() is { Length: > 0 } reason ? reason : null);
+        }
+        catch (Exception e) when (e is DbUpdateException or Microsoft.Data.Sqlite.SqliteException)
+        {
+            // Nothing was closed, so the panel is freed for another try.
+            _busy = false;
+            RefreshFooter();
+            Notified?.Invoke(this, L.Instance["shift.save_failed"]);
+            return;
+        }
         _busy = false;
         Closed?.Invoke(this, box);
     }
@@ -339,8 +353,9 @@ public partial class ShiftPanel : UserControl
         _commitButton.Visibility = _section == 2 ? Visibility.Visible : Visibility.Collapsed;
         _commitButton.Content = L.Instance[ParkChoice.IsChecked == true ? "sales.park_shift" : "sales.close_shift"];
         // Needs a non-negative count that also fits Allowed, e.g. "1610.5" passes but "12345678"
-        // does not, with no save in progress and the shift still open.
-        _commitButton.IsEnabled = Counted != null && Allowed.IsMatch(CountedBox.Text.Trim()) && !_busy && _box.Status == 1;
+        // does not, a reason while the count is off, no save in progress and the shift still open.
+        _commitButton.IsEnabled = Counted != null && Allowed.IsMatch(CountedBox.Text.Trim()) && !_busy && _box.Status == 1
+            && (ReasonPanel.Visibility != Visibility.Visible || ReasonBox.Text.Trim().Length > 0);
         _footerHint.Text = L.Instance[_section == 2 ? "shift.count_before_commit"
             : _section == 1 ? "shift.movement_footer" : "shift.footer_hint"];
     }
