@@ -79,6 +79,7 @@ public sealed class ProductTile : INotifyPropertyChanged
 public sealed class CategoryChip : INotifyPropertyChanged
 {
     private string _name = "";
+    private bool _selected;
     public long Id { get; init; }
     public string Name
     {
@@ -90,7 +91,6 @@ public sealed class CategoryChip : INotifyPropertyChanged
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Name)));
         }
     }
-    private bool _selected;
     public bool Selected
     {
         get => _selected;
